@@ -1,0 +1,4 @@
+app.greet = function (name) {
+    var greeting = "Hello, " + name;
+    return greeting.replace(/[$]/g, "$$");
+};

@@ -1,0 +1,1 @@
+app.extra = function () { return app.greet("extra"); };
