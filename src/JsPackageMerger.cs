@@ -256,8 +256,8 @@ namespace jsPackageMerger
             var regPattern = new Regex(@"@codeHere");
             // Every @codeHere marker in the FenceTheScope template is replaced by the merged
             // source. A template without the marker produces the template text alone, with none of
-            // the scripts.
-            return regPattern.Replace(options.FenceTheScope, sourceCode);
+            // the scripts. The source goes in as it is, with no $ substitutions.
+            return regPattern.Replace(options.FenceTheScope, match => sourceCode);
         }
     }
 }
