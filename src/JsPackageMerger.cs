@@ -17,7 +17,8 @@ namespace jsPackageMerger
     {
         public const string PostData = "js_code={0}&output_format=xml&output_info=compiled_code&compilation_level=SIMPLE_OPTIMIZATIONS";
 
-        public const string ApiEndpoint = "https://closure-compiler.appspot.com/compile";
+        [XmlElement]
+        public string ApiEndpoint { get; set; } = "https://closure-compiler.appspot.com/compile";
 
         [XmlElement]
         public string SourceCodeDir { get; set; }
@@ -238,7 +239,7 @@ namespace jsPackageMerger
                 var data = string.Format(Options.PostData, System.Web.HttpUtility.UrlEncode(source));
 
                 // Get a response
-                var response = wc.UploadString(Options.ApiEndpoint, data);
+                var response = wc.UploadString(options.ApiEndpoint, data);
 
                 var xDoc = new XmlDocument();
                 // With a null resolver, the response's DTDs and external entities are never
