@@ -169,8 +169,8 @@ namespace jsPackageMerger
             }
 
             // This check is outside the try block, so minifying is still attempted after a failed
-            // merge.
-            if (options.MinifyAfterMerge)
+            // merge. Only the default bundle goes into DefaultMinifiedFileName; a task has its own Minify.
+            if (options.MinifyAfterMerge && fileName == options.DefaultFileName)
             {
                 MinifySourceCode(outputDir + "\\" + fileName, options.DefaultMinifiedFileName);
             }
