@@ -135,7 +135,7 @@ namespace jsPackageMerger
             } while (command != "exit");
         }
          
-        private static void MergeFiles(string outputDir, string fileName, List<string> filesForRemoving = null)
+        private static bool MergeFiles(string outputDir, string fileName, List<string> filesForRemoving = null)
         {
             try
             {
@@ -163,28 +163,30 @@ namespace jsPackageMerger
                 File.WriteAllText(outputDir + "\\" +fileName, FencingTheScope(fileResultContent));
                 Console.WriteLine("[{0} - {1}]: Mergered successfully!", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Console.WriteLine("[{0} - {1}]: {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), e.Message);
+                return false;
             }
 
-            // This check is outside the try block, so minifying is still attempted after a failed
-            // merge. Only the default bundle goes into DefaultMinifiedFileName; a task has its own Minify.
+            // A failed merge returns above, so a stale or missing bundle is never minified. Only the
+            // default bundle goes into DefaultMinifiedFileName; a task has its own Minify.
             if (options.MinifyAfterMerge && fileName == options.DefaultFileName)
             {
                 MinifySourceCode(outputDir + "\\" + fileName, options.DefaultMinifiedFileName);
             }
+            return true;
         }
 
         private static void RunTasks()
         {
             foreach (Task task in options.Tasks)
             {
-                MergeFiles(options.currentDir, task.FileName, task.ExcludedFiles);
+                var merged = MergeFiles(options.currentDir, task.FileName, task.ExcludedFiles);
 
                 // Minify holds the output file name for the minified bundle. When it is null, the
-                // task only merges.
-                if(task.Minify != null)
+                // task only merges; a failed merge is not minified.
+                if(merged && task.Minify != null)
                     MinifySourceCode(options.currentDir + "\\" + task.FileName, task.Minify);
             }
         }

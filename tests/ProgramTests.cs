@@ -43,12 +43,15 @@ namespace jsPackageMerger.Tests
         }
 
         [Fact]
-        public void MergeWithoutTheCoreScriptWritesNoBundleAndTheMenuGoesOn()
+        public void MergeWithoutTheCoreScriptSaysWhyAndWritesOrMinifiesNoBundle()
         {
-            WriteOptions(Path.Combine(Src, "missing.js"));
-            Run("merge", "merge", "exit");
-            Assert.False(File.Exists(Path.Combine(dir, "app.js")));
-            Assert.False(File.Exists(Path.Combine(dir, "lite.js")));
+            WriteOptions(Path.Combine(Src, "missing.js"), "<ApiEndpoint>" + StartService() + "</ApiEndpoint><MinifyAfterMerge>true</MinifyAfterMerge>", "<Minify>lite.min.js</Minify>");
+            foreach (var name in new[] { "app.js", "lite.js" })
+                File.WriteAllText(Path.Combine(dir, name), "var stale;");
+            Assert.Contains("missing.js", Run("merge", "merge", "exit"));
+            Assert.Equal("var stale;", Read("app.js"));
+            Assert.False(File.Exists(Path.Combine(dir, "app.min.js")));
+            Assert.False(File.Exists(Path.Combine(dir, "lite.min.js")));
         }
 
         [Fact]
@@ -105,10 +108,13 @@ namespace jsPackageMerger.Tests
                 Path.Combine(Src, "lib", "b.js") + "</FilePath></ExcludedFiles><FileName>lite.js</FileName>" + taskMinify + "</Task></Tasks></Options>");
         }
 
-        private static void Run(params string[] lines)
+        private static string Run(params string[] lines)
         {
             Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+            var output = new StringWriter();
+            Console.SetOut(output);
             Program.Main(new string[0]);
+            return output.ToString();
         }
 
         private string Read(string fileName) => File.ReadAllText(Path.Combine(dir, fileName));
