@@ -73,14 +73,15 @@ namespace jsPackageMerger
         public static Options options = new Options();
 
         private static FileSystemWatcher filesWatcher = new FileSystemWatcher();
+        private static readonly object mergeLock = new object();
         public static void Main(string[] args)
         {
             
             ReadOptions();
             
             filesWatcher.Path = options.SourceCodeDir;
-            // A single save can raise several Changed events, and each one reruns the full merge
-            // and every task.
+            // A single save can raise several Changed events, on several threads, and each one
+            // reruns the full merge and every task, one after the other.
             filesWatcher.NotifyFilter = NotifyFilters.LastWrite;
             filesWatcher.Filter = "*.js";
             filesWatcher.IncludeSubdirectories = true;
@@ -205,24 +206,34 @@ namespace jsPackageMerger
 
         private static void filesWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            MergeFiles(options.currentDir, options.DefaultFileName);
-            RunTasks();
+            lock (mergeLock)
+            {
+                MergeFiles(options.currentDir, options.DefaultFileName);
+                RunTasks();
+            }
         }
 
         public static void MinifySourceCode(string file, string minifiedFileName)
         {
             
             Console.WriteLine("Minifing...");
-            var sourceCode = File.ReadAllText(file);
+            try
+            {
+                var sourceCode = File.ReadAllText(file);
 
-            var minifiedSource = CallApi(sourceCode);
+                var minifiedSource = CallApi(sourceCode);
 
-            // The compiledCode element comes from output_info=compiled_code. If the reply lacks
-            // it, SelectSingleNode returns null and InnerText throws.
-            var compiledCode = minifiedSource.SelectSingleNode("//compiledCode").InnerText;
+                // The compiledCode element comes from output_info=compiled_code. If the reply lacks
+                // it, SelectSingleNode returns null and InnerText throws, which is reported below.
+                var compiledCode = minifiedSource.SelectSingleNode("//compiledCode").InnerText;
 
-            File.WriteAllText(options.currentDir + "\\" + minifiedFileName, compiledCode);
-         Console.WriteLine("[{0} - {1}]: Minified successfully!",DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
+                File.WriteAllText(options.currentDir + "\\" + minifiedFileName, compiledCode);
+             Console.WriteLine("[{0} - {1}]: Minified successfully!",DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("[{0} - {1}]: {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), e.Message);
+            }
         }
 
 

@@ -79,7 +79,8 @@ namespace jsPackageMerger.Tests
         public void MinifyWritesTheMinifiedDefaultBundle()
         {
             WriteOptions(Core, "<ApiEndpoint>" + StartService() + "</ApiEndpoint>");
-            Run("merge", "minify", "exit");
+            // A minify before the first merge finds no bundle, says so, and the menu goes on.
+            Run("minify", "merge", "minify", "exit");
             var minified = Read("app.min.js");
             Assert.True(minified.Length < Read("app.js").Length);
             Assert.DoesNotContain("longLocalName", minified);
