@@ -43,7 +43,7 @@ namespace jsPackageMerger
         public string currentDir = Path.GetDirectoryName(applicationPath);
 
         [XmlArray]
-        public List<Task> Tasks { get; set; } 
+        public List<Task> Tasks { get; set; } = new List<Task>();
 
         public static string applicationPath = Assembly.GetExecutingAssembly().Location;
     }
